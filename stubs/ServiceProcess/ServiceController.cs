@@ -1,7 +1,8 @@
 // Stand-in for the Windows Service Control Manager, used off Windows where there is none; it holds
 // only what FontsCacheToolkit calls. A service is installed when its key
 // HKLM\SYSTEM\CurrentControlSet\Services\<name> exists, and its state is kept in that key's
-// "StandInStatus" value (absent means Stopped), so that it lasts from one run to the next.
+// "StandInStatus" value (absent means Stopped), so that it lasts from one run to the next. A service
+// whose key holds "StandInStopDelay" (milliseconds) is StopPending for that long after a Stop.
 using Microsoft.Win32;
 using System;
 using System.Threading;
@@ -11,12 +12,14 @@ namespace System.ServiceProcess
     public enum ServiceControllerStatus
     {
         Stopped = 1,
+        StopPending = 3,
         Running = 4
     }
 
     public class ServiceController
     {
         private const string StatusValueName = "StandInStatus";
+        private const string StoppedAtValueName = "StandInStoppedAt";
         private readonly string _name;
         private ServiceControllerStatus? _status;
 
@@ -50,6 +53,8 @@ namespace System.ServiceProcess
         {
             RegistryKey key = OpenKey(false);
             _status = (ServiceControllerStatus)(int)key.GetValue(StatusValueName, (int)ServiceControllerStatus.Stopped);
+            if (_status == ServiceControllerStatus.StopPending && DateTime.UtcNow.Ticks >= long.Parse((string)key.GetValue(StoppedAtValueName)))
+                _status = ServiceControllerStatus.Stopped;
             key.Close();
         }
 
@@ -72,7 +77,9 @@ namespace System.ServiceProcess
         public void Stop()
         {
             RegistryKey key = OpenKey(true);
-            key.SetValue(StatusValueName, (int)ServiceControllerStatus.Stopped);
+            int delay = (int)key.GetValue("StandInStopDelay", 0);
+            key.SetValue(StatusValueName, (int)(delay > 0 ? ServiceControllerStatus.StopPending : ServiceControllerStatus.Stopped));
+            key.SetValue(StoppedAtValueName, DateTime.UtcNow.AddMilliseconds(delay).Ticks.ToString());
             key.Close();
         }
 
