@@ -195,4 +195,22 @@ public class FontsCacheToolkitTests : IDisposable
         }
         Assert.Contains("Scan results: 0 fonts installed, 0 corrupt, 0 fixed", output);
     }
+
+    [Fact]
+    public void AutoFixGoesOnWhenAServiceIsSlowToStop()
+    {
+        var values = Path.Combine(ServiceKeyFolder(Service3), "values.xml");
+        var document = XDocument.Load(values);
+        document.Root.Add(new XElement("value", new XAttribute("name", "StandInStopDelay"), new XAttribute("type", "int"), 3000));
+        document.Save(values);
+        File.WriteAllText(CachePath(Service3), "");
+
+        var output = Run("aq");
+
+        Assert.Contains("Stopping service FontCache3.0.0.0...\nERROR: System.TimeoutException", output);
+        Assert.True(File.Exists(CachePath(Service3)));
+        Assert.Equal("4", Value(Service3, "Start"));
+        Assert.Equal("4", Value(Service4, "Start"));
+        Assert.Contains("Scan results: 0 fonts installed, 0 corrupt, 0 fixed", output);
+    }
 }

@@ -82,9 +82,16 @@ namespace FontsCacheToolkit
                 {
                     StopService(s);
                     // Stop only sends the request, so this waits up to a second; if the service is
-                    // still running, WaitForStatus throws a timeout that nothing here catches, and
+                    // still running, the timeout is reported and the fix goes on, and
                     // ClearFontCache below refuses to delete while the status is not Stopped.
-                    s.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(1000));
+                    try
+                    {
+                        s.WaitForStatus(ServiceControllerStatus.Stopped, TimeSpan.FromMilliseconds(1000));
+                    }
+                    catch (Exception ex)
+                    {
+                        WriteException(ex);
+                    }
                 }
 
                 if (IsServiceEnabled(s))
