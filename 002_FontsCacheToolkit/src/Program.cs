@@ -16,7 +16,7 @@ namespace FontsCacheToolkit
 
         /// <summary>
         /// Throws if DetectServices found no service, since _services is then empty; every menu
-        /// step reads this first.
+        /// step reads this first, so Main quits before the menu in that case.
         /// </summary>
         private static ServiceController CurrentService { get { return _services[_currentServiceIndex]; } }
 
@@ -27,6 +27,11 @@ namespace FontsCacheToolkit
                               "Please follow instructions below.\n");
 
             DetectServices();
+            if (_services.Count == 0)
+            {
+                Console.WriteLine("ERROR: no font cache service found");
+                return;
+            }
 
             while (true)
             {
