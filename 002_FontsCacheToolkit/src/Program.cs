@@ -403,7 +403,8 @@ namespace FontsCacheToolkit
             {
                 // Any value other than 4 counts as enabled; a missing key or a non-int value
                 // throws and is reported as enabled.
-                return (int)Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + service.ServiceName, false).GetValue("Start") != 4;
+                using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Services\" + service.ServiceName, false))
+                    return (int)key.GetValue("Start") != 4;
             }
             catch (Exception ex)
             {
