@@ -47,7 +47,7 @@ namespace FontsCacheToolkit
 
                     case "s":
                         if (CurrentService.Status == ServiceControllerStatus.Stopped)
-                            StartsService(CurrentService);
+                            StartService(CurrentService);
                         else
                             StopService(CurrentService);
                         break;
@@ -232,7 +232,7 @@ namespace FontsCacheToolkit
             }
         }
 
-        static void StartsService(ServiceController service)
+        static void StartService(ServiceController service)
         {
             try
             {
