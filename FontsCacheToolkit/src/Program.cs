@@ -129,7 +129,7 @@ namespace FontsCacheToolkit
                         // The read only serves as a probe: a file whose stored timestamp cannot
                         // become a DateTime throws ArgumentOutOfRangeException here, which is what
                         // marks it as corrupt.
-                        var utcDateTime = File.GetLastWriteTimeUtc(fontPath);
+                        File.GetLastWriteTimeUtc(fontPath);
                     }
                     catch (ArgumentOutOfRangeException ex)
                     {
@@ -145,7 +145,7 @@ namespace FontsCacheToolkit
                             // did not take.
                             File.SetLastWriteTimeUtc(fontPath, DateTime.UtcNow);
                             // test again
-                            var utcNow = File.GetLastWriteTimeUtc(fontPath);
+                            File.GetLastWriteTimeUtc(fontPath);
                             Console.WriteLine("Fixed OK");
                             fixedCount++;
                         }
@@ -383,7 +383,7 @@ namespace FontsCacheToolkit
                     // Constructing a ServiceController does not check that the service exists;
                     // reading ServiceName does, and throws for an unknown name, so the catch keeps
                     // missing services out of _services.
-                    var n = s.ServiceName;
+                    _ = s.ServiceName;
                     _services.Add(s);
                 }
                 catch
